@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 #region 依赖库引用
 using Pen = System.Drawing.Pen;
 using Form_com;
-using Notebook_cs = NoteBook.Notebook;
+using Notebook_cs = M_NoteBook.NoteBook;
 using BasicTool;
 #endregion
 namespace M_Cloud

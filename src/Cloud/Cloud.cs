@@ -244,6 +244,8 @@ namespace M_Cloud
 			OneNoteWR.Auth.SignedOut += new OneNoteWR.SignInStateHandle(() => { return Task.Run(() => { this.ShowMsg("OneNote Account Signed Out"); }); });
 			WebSocket_Server.DataReceive += new ReceiveData(ToLabClient);
 			WebSocket_Server.ShowMsg += new ShowMsgHandle(this.ShowMsg);
+			Socket_Server.ShowMsg += new ShowMsgHandle(this.ShowMsg);
+			Socket_Server.DataReceive += new ToWebPage((sender, text) => ToWebPage("Socket_Server", text));
 			Interface.WebSocketPort.CloudRequestAsync = new Interface.CloudRequestAsyncHandle(CloudRequestAsync);
 		}
 
@@ -252,6 +254,7 @@ namespace M_Cloud
 			try
 			{
 				Reset();
+				Socket_Server.start(websocketport);
 			}
 			catch (System.Exception e)
 			{

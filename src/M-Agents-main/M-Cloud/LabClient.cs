@@ -1,6 +1,6 @@
 using Devices;
 using Fleck;
-using Info;
+using Infos;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OneNoteWR;

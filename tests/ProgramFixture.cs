@@ -1,0 +1,185 @@
+using BasicTool;
+using CloudServer;
+using Form_com;
+using M_Cloud;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace M_Agents.Tests
+{
+    /// <summary>
+    /// 程序只启动一次：云服务替身（地址取自 App.config 的 Cloud 设置）与 Program.Main 在其 UI 线程上
+    /// </summary>
+    public class ProgramFixture : IDisposable
+    {
+        public const string Workspace = "Lab-T";
+        public const string Owner = "uid-T";
+        public const string Config = "<M-Agents><Info><workspace>Lab-T</workspace><_workspace>uid-T</_workspace>"
+            + "<notebook>lab@example.org</notebook><cloud>Cloud</cloud><groupkey>test-key</groupkey><groupcode>test-code</groupcode>"
+            + "<DriverPath>drivers</DriverPath></Info><Port Name=\"COM1\"><Device Name=\"Furnace\" Read=\"Temperature,Pressure\" /></Port>"
+            + "<Class Name=\"Gas\">Ar_flow,H2_valve_onoff</Class></M-Agents>";
+        public CloudService Cloud;
+        public MainForm1 MainForm;
+        public Cloud CloudModule;
+        public CloudCore Core;
+        public string InfoPath;
+
+        public ProgramFixture()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "m-agents-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "OneNote", Workspace, "Growth"));
+            Directory.SetCurrentDirectory(dir);
+            InfoPath = Path.Combine(dir, "Info.xml");
+            File.WriteAllText(InfoPath, Config);
+
+            Cloud = new CloudService(ConfigInfo.GetConfigValue("Cloud"), "test-key", "test-code", new[] { "alice" });
+            Cloud.Workspaces[Workspace] = new Workspace() { Owner = Owner };
+            Cloud.Start();
+            Thread ui = new Thread(() => Program.Main(new[] { InfoPath })) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Wait(() => Application.OpenForms.OfType<MainForm1>().Any() && Field("wsPort") != null, "the program to register");
+            MainForm = Application.OpenForms.OfType<MainForm1>().First();
+            Delegate running = (Delegate)typeof(MainForm1).GetField("RunningStateChange", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(MainForm);
+            CloudModule = (Cloud)running.GetInvocationList()[0].Target;
+            Core = Private<CloudCore>(CloudModule, "cloudCore");
+        }
+
+        public JToken Field(string name)
+        {
+            lock (Cloud.Workspaces)
+            {
+                return Cloud.Workspaces[Workspace].Fields[name];
+            }
+        }
+
+        public JObject Recipe(string name)
+        {
+            lock (Cloud.Workspaces)
+            {
+                JObject recipe;
+                Cloud.Workspaces[Workspace].Recipes.TryGetValue(name, out recipe);
+                return recipe;
+            }
+        }
+
+        public static T Private<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        public T OnUi<T>(Func<T> f)
+        {
+            return (T)MainForm.Invoke(f);
+        }
+
+        public static void Wait(Func<bool> done, string what)
+        {
+            for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
+            Assert.True(done(), "timed out waiting for " + what);
+        }
+
+        public Page Page(string user = "alice")
+        {
+            return new Page((int)Field("wsPort"), user);
+        }
+
+        public void Dispose()
+        {
+            Cloud.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture>
+    {
+    }
+
+    /// <summary>
+    /// 扮演网页的 WebSocket 客户端
+    /// </summary>
+    public class Page : IDisposable
+    {
+        private readonly ClientWebSocket socket = new ClientWebSocket();
+        private readonly BlockingCollection<string> received = new BlockingCollection<string>();
+        private readonly string user;
+        public bool Closed;
+
+        public Page(int port, string user)
+        {
+            this.user = user;
+            socket.ConnectAsync(new Uri("ws://127.0.0.1:" + port), CancellationToken.None).Wait();
+            new Thread(Receive) { IsBackground = true }.Start();
+        }
+
+        private void Receive()
+        {
+            byte[] buffer = new byte[1 << 20];
+            try
+            {
+                while (true)
+                {
+                    int count = 0;
+                    WebSocketReceiveResult r;
+                    do
+                    {
+                        r = socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None).Result;
+                        count += r.Count;
+                    } while (!r.EndOfMessage);
+                    if (r.MessageType == WebSocketMessageType.Close) break;
+                    received.Add(Encoding.UTF8.GetString(buffer, 0, count));
+                }
+            }
+            catch (Exception)
+            {
+            }
+            Closed = true;
+        }
+
+        public void Send(string forwhat, object data, string who = ProgramFixture.Workspace)
+        {
+            JObject jo = new JObject() { { "who", who }, { "user", user }, { "forwhat", forwhat }, { "data", data == null ? null : JToken.FromObject(data) } };
+            socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(jo.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+        }
+
+        /// <summary>
+        /// 等待下一条满足条件的消息（其余跳过）
+        /// </summary>
+        public string Next(Func<string, bool> match, int timeout = 10000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(timeout);
+            string s;
+            while (received.TryTake(out s, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            {
+                if (match(s)) return s;
+            }
+            throw new TimeoutException("no matching message");
+        }
+
+        public JObject Next(string forwhat, int timeout = 10000)
+        {
+            return JObject.Parse(Next(s => s.StartsWith("{") && (string)JObject.Parse(s)["forwhat"] == forwhat, timeout));
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(2000);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
