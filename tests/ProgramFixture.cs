@@ -5,7 +5,7 @@ using M_Cloud;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
@@ -83,10 +83,19 @@ namespace M_Agents.Tests
             return (T)MainForm.Invoke(f);
         }
 
+        public void OnUi(Action a)
+        {
+            MainForm.Invoke(a);
+        }
+
         public static void Wait(Func<bool> done, string what)
         {
-            for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
-            Assert.True(done(), "timed out waiting for " + what);
+            DateTime end = DateTime.Now.AddSeconds(15);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < end, "timed out waiting for " + what);
+                Thread.Sleep(50);
+            }
         }
 
         public Page Page(string user = "alice")
@@ -111,7 +120,7 @@ namespace M_Agents.Tests
     public class Page : IDisposable
     {
         private readonly ClientWebSocket socket = new ClientWebSocket();
-        private readonly BlockingCollection<string> received = new BlockingCollection<string>();
+        private readonly List<string> received = new List<string>();
         private readonly string user;
         public bool Closed;
 
@@ -137,7 +146,10 @@ namespace M_Agents.Tests
                         count += r.Count;
                     } while (!r.EndOfMessage);
                     if (r.MessageType == WebSocketMessageType.Close) break;
-                    received.Add(Encoding.UTF8.GetString(buffer, 0, count));
+                    lock (received)
+                    {
+                        received.Add(Encoding.UTF8.GetString(buffer, 0, count));
+                    }
                 }
             }
             catch (Exception)
@@ -146,29 +158,38 @@ namespace M_Agents.Tests
             Closed = true;
         }
 
-        public void Send(string forwhat, object data, string who = ProgramFixture.Workspace)
+        public void Send(JObject jo, string who = ProgramFixture.Workspace)
         {
-            JObject jo = new JObject() { { "who", who }, { "user", user }, { "forwhat", forwhat }, { "data", data == null ? null : JToken.FromObject(data) } };
+            jo["who"] = who;
+            jo["user"] = user;
             socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(jo.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
         }
 
-        /// <summary>
-        /// 等待下一条满足条件的消息（其余跳过）
-        /// </summary>
-        public string Next(Func<string, bool> match, int timeout = 10000)
+        public void Send(string forwhat, object data, string who = ProgramFixture.Workspace)
         {
-            DateTime end = DateTime.Now.AddMilliseconds(timeout);
-            string s;
-            while (received.TryTake(out s, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
-            {
-                if (match(s)) return s;
-            }
-            throw new TimeoutException("no matching message");
+            Send(new JObject() { { "forwhat", forwhat }, { "data", data == null ? null : JToken.FromObject(data) } }, who);
         }
 
-        public JObject Next(string forwhat, int timeout = 10000)
+        /// <summary>
+        /// 取出第一条满足条件的消息，未到则等待
+        /// </summary>
+        public string Next(Func<string, bool> match)
         {
-            return JObject.Parse(Next(s => s.StartsWith("{") && (string)JObject.Parse(s)["forwhat"] == forwhat, timeout));
+            string found = null;
+            ProgramFixture.Wait(() =>
+            {
+                lock (received)
+                {
+                    found = received.FirstOrDefault(match);
+                    return found != null && received.Remove(found);
+                }
+            }, "a message to the page");
+            return found;
+        }
+
+        public JObject Next(string forwhat, Func<JObject, bool> match = null)
+        {
+            return JObject.Parse(Next(s => s.StartsWith("{") && (string)JObject.Parse(s)["forwhat"] == forwhat && (match == null || match(JObject.Parse(s)))));
         }
 
         public void Dispose()
