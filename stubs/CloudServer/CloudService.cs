@@ -116,7 +116,7 @@ namespace CloudServer
             {
                 if (forwhat != "GetAIResponse") return "Error: Unknown request " + forwhat;
                 JObject text = new JObject() { { "type", "text" }, { "text", jo["Prompt"] } };
-                return new JObject() { { "content", new JArray() { text } } }.ToString();
+                return new JObject() { { "content", new JArray() { text } } }.ToString(Formatting.None);
             }
             Workspace workspace;
             Workspaces.TryGetValue(name ?? "", out workspace);
@@ -148,7 +148,7 @@ namespace CloudServer
             switch (forwhat)
             {
                 case "GetArchive":
-                    return workspace.Fields["Archive"]?.ToString() ?? "Error: No archive";
+                    return workspace.Fields["Archive"]?.ToString(Formatting.None) ?? "Error: No archive";
                 case "GetOnenote_token":
                     return (string)workspace.Fields["Onenote_token"] ?? "Error: No Onenote_token";
                 case "GetRecipeList":
@@ -163,7 +163,7 @@ namespace CloudServer
                         { "History", history == null ? "null" : history.ToString(Formatting.None) },
                         { "Current", recipe["Current"] },
                         { "Archive", recipe["Archive"] },
-                    }.ToString();
+                    }.ToString(Formatting.None);
                 case "UpdateRecipe":
                     if (recipe == null) workspace.Recipes[recipeName] = recipe = new JObject();
                     foreach (string field in new[] { "Content", "History", "Current", "Archive" })
@@ -176,7 +176,7 @@ namespace CloudServer
                 case "NoteTitleChange":
                 case "NoteChange":
                     workspace.Fields[forwhat] = jo["data"];
-                    return new JObject() { { "forwhat", forwhat }, { "data", jo["data"] } }.ToString();
+                    return new JObject() { { "forwhat", forwhat }, { "data", jo["data"] } }.ToString(Formatting.None);
             }
             return "Error: Unknown request " + forwhat;
         }

@@ -17,6 +17,7 @@ namespace Form_com
         {
             Multiline = true,
             ReadOnly = true,
+            TabStop = false,
             WordWrap = false,
             ScrollBars = ScrollBars.Both,
             Dock = DockStyle.Fill,
