@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
@@ -41,12 +42,36 @@ namespace M_Agents.Tests
         }
 
         [Fact]
-        public void CloudButton_ShowsTheCloudWindowWithTheRegistrationAnswer()
+        public void CloudButton_ShowsTheCloudWindowWithTheRegistrationAnswer_UpdateAfterAWrongKeyBringsThePageBack()
         {
             CloudForm cloudForm = ProgramFixture.Private<CloudForm>(f.CloudModule, "CloudForm");
             f.OnUi(() => f.MainForm.ToolStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "Cloud").PerformClick());
             Assert.True(f.OnUi(() => cloudForm.Visible));
             Assert.Contains("Updated", f.OnUi(() => cloudForm.textlog.Text));
+
+            Button update = ProgramFixture.Private<Button>(cloudForm, "updateButton");
+            f.OnUi(() => cloudForm.GroupKey.Text = "wrong-key");
+            f.OnUi(() => update.PerformClick());
+            ProgramFixture.Wait(() => f.OnUi(() => Notices().Any()), "the Notice");
+            while (f.OnUi(() => Notices().Any()))
+            {
+                f.OnUi(() => Array.ForEach(Notices(), notice => notice.Close()));
+                System.Threading.Thread.Sleep(1000);
+            }
+            int updated = Regex.Matches(f.OnUi(() => cloudForm.textlog.Text), "Updated").Count;
+            f.OnUi(() => cloudForm.GroupKey.Text = "test-key");
+            f.OnUi(() => update.PerformClick());
+            ProgramFixture.Wait(() => Regex.Matches(f.OnUi(() => cloudForm.textlog.Text), "Updated").Count > updated, "the registration");
+            using (Page page = f.Page())
+            {
+                page.Send("HeartBeat", null);
+                page.Next(s => s == "echo:");
+            }
+        }
+
+        private static Form[] Notices()
+        {
+            return Application.OpenForms.OfType<Form>().Where(form => form.Text == "Notice").ToArray();
         }
 
         [Fact]
@@ -226,8 +251,13 @@ namespace M_Agents.Tests
         }
 
         [Fact]
-        public void Notes_TitleComesBackAsTheCloudAnswers_SectionsReachThePage()
+        public void Notes_TokenCacheComesFromTheCloud_TitleComesBackAsTheCloudAnswers_SectionsReachThePage()
         {
+            CloudForm cloudForm = ProgramFixture.Private<CloudForm>(f.CloudModule, "CloudForm");
+            Func<Match> notebook = () => Regex.Match(f.OnUi(() => cloudForm.textlog.Text), "OneNote Lab-T: (.*)\r\n");
+            ProgramFixture.Wait(() => notebook().Success, "the notebook to load");
+            Assert.Equal("token cache found", notebook().Groups[1].Value);
+
             using (Page page = f.Page())
             {
                 page.Send("NoteTitleChange", new { notetitle = "Run 7", notetitle_id = "n7" });

@@ -44,6 +44,7 @@ namespace M_Agents.Tests
 
             Cloud = new CloudService(ConfigInfo.GetConfigValue("Cloud"), "test-key", "test-code", new[] { "alice" });
             Cloud.Workspaces[Workspace] = new Workspace() { Owner = Owner };
+            Cloud.Workspaces[Workspace].Fields["Onenote_token"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("token-T"));
             Cloud.Start();
             Thread ui = new Thread(() => Program.Main(new[] { InfoPath })) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);

@@ -50,7 +50,7 @@ namespace M_Cloud
 			OneNoteWR.WebOneNote.ShowMsg += new OneNoteWR.ShowMsgHandle(cloudCore.ShowMsg);
 			ShowMsg += new ShowMsgHandle(cloudCore.ShowMsg);
 
-			CloudForm.UpdateWorkspace += new UpdateWorkspaceHandle(cloudCore.UpdateWorkspace);
+			CloudForm.UpdateWorkspace += new UpdateWorkspaceHandle(() => { Reset(); return Task.CompletedTask; });
 			cloudCore._AIstart = new Form_com.AIstart(AIstart);
 			cloudCore.Start();
 
@@ -153,6 +153,11 @@ namespace M_Cloud
 
 		private void CloudCore_RequestGroupKey()
 		{
+			if (CloudForm.InvokeRequired)
+			{
+				CloudForm.BeginInvoke(new RequestGroupKeyHandle(CloudCore_RequestGroupKey));
+				return;
+			}
 			cloudCore.Dispose();
 			this.CloudForm.WindowState = FormWindowState.Normal;
 			this.CloudForm.Show();

@@ -43,6 +43,11 @@ namespace OneNoteWR
         public static event SignInStateHandle SignedOut;
 
         /// <summary>
+        /// 程序已交出令牌缓存
+        /// </summary>
+        internal static bool HasTokenCache { get { return GetTokenCache != null; } }
+
+        /// <summary>
         /// 通过 GetTokenCache 读取令牌缓存，无则为 null
         /// </summary>
         internal static async Task<byte[]> ReadTokenCache()
@@ -58,9 +63,9 @@ namespace OneNoteWR
     public static class WebOneNote
     {
         /// <summary>
-        /// 替身无需启动
+        /// 程序交出令牌缓存（GetTokenCache 有处理者）后即已启动
         /// </summary>
-        public static bool IsStarted { get; } = true;
+        public static bool IsStarted { get { return Auth.HasTokenCache; } }
         public static event ShowMsgHandle ShowMsg;
     }
 
