@@ -114,6 +114,7 @@ namespace M_Agents.Tests
             {
                 int port = ((IPEndPoint)held.LocalEndpoint).Port;
                 Socket_Server server = new Socket_Server();
+                server.ShowMsg += msg => { };
                 server.start(port);
                 Assert.True(server.Port > port);
             }
