@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Runtime;
@@ -34,7 +35,7 @@ namespace M_Cloud
         /// <summary>
         /// 在线的socket list
         /// </summary>
-        public static Dictionary<IWebSocketConnection, wsState> SocketList = new Dictionary<IWebSocketConnection, wsState>();
+        public static ConcurrentDictionary<IWebSocketConnection, wsState> SocketList = new ConcurrentDictionary<IWebSocketConnection, wsState>();
         private string Msg;
         /// <summary>
         /// 服务器端IP
@@ -92,7 +93,7 @@ namespace M_Cloud
                             {
                                 TimeTick = System.DateTime.Now.Ticks
                             };
-                            SocketList.Add(socket, ws);
+                            SocketList[socket] = ws;
                             ShowMsg?.Invoke("WebPage:" + clientIP + " Connected");
                         }
                         catch (Exception ex)
@@ -108,7 +109,7 @@ namespace M_Cloud
                             string clientIP = socket.ConnectionInfo.ClientIpAddress + ":" + socket.ConnectionInfo.ClientPort;
                             if (SocketList.ContainsKey(socket))
                             {
-                                SocketList.Remove(socket);
+                                SocketList.TryRemove(socket, out _);
                                 ShowMsg?.Invoke("WebPage:" + clientIP + " Closed");
                             }
                         }
@@ -141,7 +142,7 @@ namespace M_Cloud
                             string clientIP = socket.ConnectionInfo.ClientIpAddress + ":" + socket.ConnectionInfo.ClientPort;
                             if (SocketList.ContainsKey(socket))
                             {
-                                SocketList.Remove(socket);
+                                SocketList.TryRemove(socket, out _);
                                 ShowMsg?.Invoke("WebPage Error:" + clientIP + " Closed");
                             }
                             socket.Close();

@@ -67,6 +67,23 @@ namespace M_Agents.Tests
                 page.Send("HeartBeat", null);
                 page.Next(s => s == "echo:");
             }
+
+            updated = Regex.Matches(f.OnUi(() => cloudForm.textlog.Text), "Updated").Count;
+            Info.InfoList.Remove("_workspace");
+            try
+            {
+                f.OnUi(() => update.PerformClick());
+                ProgramFixture.Wait(() => Regex.Matches(f.OnUi(() => cloudForm.textlog.Text), "Updated").Count > updated, "the registration without a unique id");
+                using (Page page = f.Page())
+                {
+                    page.Send("HeartBeat", null);
+                    page.Next(s => s == "echo:");
+                }
+            }
+            finally
+            {
+                Info.InfoList["_workspace"] = ProgramFixture.Owner;
+            }
         }
 
         private static Form[] Notices()
@@ -217,8 +234,11 @@ namespace M_Agents.Tests
 
                 f.OnUi(() => dataTable.PerformClick());
                 ProgramFixture.Wait(() => f.OnUi(() => dataTable.Grid.Rows.Count > 0), "the grid to show the rows");
+                LeavingPage[] leaving = { new LeavingPage(), new LeavingPage() };
+                Array.ForEach(leaving, l => WebSocket_Server.SocketList[l] = new WebSocket_Server.wsState() { TimeTick = DateTime.Now.Ticks });
                 f.OnUi(() => dataTable.Grid[0, 0].Value = "25");
                 Assert.Equal("[{\"Ar_flow\":\"25\"}]", (string)page.Next("DataTable")["data"]);
+                ProgramFixture.Wait(() => leaving.All(l => l.Received != null), "every page, while pages leave, to get the rows");
 
                 f.OnUi(() =>
                 {
@@ -241,6 +261,15 @@ namespace M_Agents.Tests
                 page.Next(s => s == "echo:");
                 string key = point.Client.LocalEndPoint.ToString();
                 ProgramFixture.Wait(() => server.SocketList.ContainsKey(key), "the point to connect");
+                using (Socket reset = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    reset.Connect("127.0.0.1", server.Port);
+                    string resetKey = reset.LocalEndPoint.ToString();
+                    ProgramFixture.Wait(() => server.SocketList.ContainsKey(resetKey), "the second point to connect");
+                    reset.LingerState = new LingerOption(true, 0);
+                    reset.Close();
+                    ProgramFixture.Wait(() => !server.SocketList.ContainsKey(resetKey), "the reset point to be dropped");
+                }
                 f.Core.SendCmd(key, "SET T 950");
                 byte[] buffer = new byte[64];
                 Assert.Equal("SET T 950", Encoding.ASCII.GetString(buffer, 0, point.GetStream().Read(buffer, 0, buffer.Length)));

@@ -1,5 +1,6 @@
 using BasicTool;
 using CloudServer;
+using Fleck;
 using Form_com;
 using M_Cloud;
 using Newtonsoft.Json;
@@ -12,6 +13,7 @@ using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -202,6 +204,31 @@ namespace M_Agents.Tests
             catch (Exception)
             {
             }
+        }
+    }
+
+    /// <summary>
+    /// 收到消息时离开的网页：Send 中把自己移出 SocketList
+    /// </summary>
+    public class LeavingPage : IWebSocketConnection
+    {
+        public string Received;
+        public Action OnOpen { get; set; }
+        public Action OnClose { get; set; }
+        public Action<string> OnMessage { get; set; }
+        public Action<Exception> OnError { get; set; }
+        public bool IsAvailable { get { return true; } }
+        public IWebSocketConnectionInfo ConnectionInfo { get { return null; } }
+
+        public Task Send(string message)
+        {
+            Received = message;
+            WebSocket_Server.SocketList.TryRemove(this, out _);
+            return Task.CompletedTask;
+        }
+
+        public void Close()
+        {
         }
     }
 }

@@ -36,7 +36,9 @@ namespace M_Agents.Tests
                 return Task.FromResult("ok");
             };
             double twoDaysAgo = DateTime.UtcNow.AddDays(-2).Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
-            JArray history = new JArray(new JObject() { { "Content", "[1]" }, { "Score", 70 }, { "TimeStamp", twoDaysAgo } });
+            double tenDaysAgo = DateTime.UtcNow.AddDays(-10).Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
+            JArray history = new JArray(new JObject() { { "Content", "[1]" }, { "Score", 70 }, { "TimeStamp", twoDaysAgo } },
+                new JObject() { { "Content", "[9]" }, { "Score", 10 }, { "TimeStamp", tenDaysAgo } });
             Page page = f.Page();
             Func<string, string, string, string[]> submit = (name, model, range) =>
             {
@@ -55,6 +57,8 @@ namespace M_Agents.Tests
                 r = submit("g", "Accurate (Expensive)", "within 1 week");
                 Assert.Equal("Claude3 Opus", r[1]);
                 Assert.Contains("use Bayesian optimization to generate a better recipe with the name of 'g'", r[0]);
+                Assert.Contains("[1]", r[0]);
+                Assert.DoesNotContain("[9]", r[0]);
 
                 r = submit("g", "Fast (Cheap)", "any time");
                 Assert.Equal("Claude3 Haiku", r[1]);

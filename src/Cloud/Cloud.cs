@@ -118,7 +118,8 @@ namespace M_Cloud
 						{
 							string device = (string)j["Device"];
 							string dirverCode = (string)j["PyDriver"];
-							File.WriteAllText(path + "\\" + device, dirverCode);
+							if (Path.GetFileName(device.Replace('\\', '/')) == device) File.WriteAllText(path + "\\" + device, dirverCode);
+							else warning += "\r\n Invalid device name: " + device;
 						}
 					}
 					else
@@ -292,7 +293,7 @@ namespace M_Cloud
 				else if (f != "") log = new FileStream(f, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
 
 				Workspace = Info.InfoList["workspace"];
-				_Workspace = Info.InfoList["_workspace"];
+				if (Info.InfoList.ContainsKey("_workspace")) _Workspace = Info.InfoList["_workspace"];
 
 				Random R = new Random(Workspace.GetHashCode());
 				WebSocket_Server.start(websocketport + R.Next(0, 1000));
@@ -345,7 +346,7 @@ namespace M_Cloud
 				if (CloudInError(s)) return;
 				ShowMsg(s);
 				ToWebPage("Webpage_Load", "");
-				if (s.IndexOf("Added") >= 0) MessageBox.Show(string.Format("Please keep the unique id of {0} properly: {1}", Info.InfoList["workspace"], Info.InfoList["_workspace"]), "Notice", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+				if (s.IndexOf("Added") >= 0) MessageBox.Show(string.Format("Please keep the unique id of {0} properly: {1}", Info.InfoList["workspace"], _Workspace), "Notice", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			}
 			catch (System.Exception e)
 			{
@@ -474,7 +475,7 @@ namespace M_Cloud
 			string who = "";
 			try
 			{
-				string msg = ((WebSocket_Server)sender).Read();
+				string msg = message;
 				if (msg != "")
 				{
 					JObject jo;

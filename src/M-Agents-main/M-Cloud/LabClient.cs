@@ -76,7 +76,7 @@ namespace M_Cloud
                     string adress = sock.ConnectionInfo.ClientIpAddress + ":" + sock.ConnectionInfo.ClientPort.ToString();
                     sock.Close();
                     ShowMessage("HeartBeat_Response Timeout: " + adress + " closed");
-                    WebSocket_Server.SocketList.Remove(sock);
+                    WebSocket_Server.SocketList.TryRemove(sock, out _);
                 }
                 list.Clear();
                 JObject jo = new JObject();
@@ -108,7 +108,7 @@ namespace M_Cloud
         {
             if (!WebSocket_Server.SocketList.ContainsKey(socket))
             {
-                WebSocket_Server.SocketList.Add(socket, new WebSocket_Server.wsState()
+                WebSocket_Server.SocketList.TryAdd(socket, new WebSocket_Server.wsState()
                 {
                     TimeTick = DateTime.Now.Ticks
                 });
@@ -118,7 +118,7 @@ namespace M_Cloud
         {
             if (WebSocket_Server.SocketList.ContainsKey(socket))
             {
-                WebSocket_Server.SocketList.Remove(socket);
+                WebSocket_Server.SocketList.TryRemove(socket, out _);
             }
         }
         protected async Task wssend(JObject jo)
@@ -132,9 +132,16 @@ namespace M_Cloud
                 string msg = jo.ToString();
                 foreach (IWebSocketConnection sock in WebSocket_Server.SocketList.Keys)
                 {
-                    if (sock.IsAvailable)
+                    try
                     {
-                        await sock.Send(msg);
+                        if (sock.IsAvailable)
+                        {
+                            await sock.Send(msg);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ShowMessage("wssend: " + ex.Message);
                     }
                 }
             }
@@ -184,6 +191,7 @@ namespace M_Cloud
                 return;
             }
             JObject wjo2 = new JObject();
+            notesection = notetitle = notetitle_id = note = note_id = null;
             try
             {
                 JObject jo2 = JsonConvert.DeserializeObject<JObject>(response);
@@ -291,7 +299,7 @@ namespace M_Cloud
                             { "Score", history_jo["Score"] }, });
                     }
                 }
-                string history = jo["history"].ToString();
+                string history = history_array.ToString();
                 string prompt = (string)jo["prompt"];
                 string message;
                 if (history_array.Count > 0)

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -11,7 +13,7 @@ namespace M_Cloud
     {
         Socket server;
         public int Port;
-        public Dictionary<string, Socket> SocketList = new Dictionary<string, Socket>();
+        public ConcurrentDictionary<string, Socket> SocketList = new ConcurrentDictionary<string, Socket>();
         public event ToWebPage DataReceive;
         public event ShowMsgHandle ShowMsg;
         public event PointConnected PointConnected;
@@ -46,7 +48,7 @@ namespace M_Cloud
                     string point = c.RemoteEndPoint.ToString();
                     ShowMsg?.Invoke(point + "连接成功！");
                     PointConnected?.Invoke(point, true);
-                    SocketList.Add(point, c);
+                    SocketList[point] = c;
                     Thread thread = new Thread(Receiving)
                     {
                         IsBackground = true
@@ -62,6 +64,7 @@ namespace M_Cloud
         void Receiving(object sender)
         {
             Socket skt = sender as Socket;
+            string point = SocketList.FirstOrDefault(p => p.Value == skt).Key;
             while (true)
             {
                 try
@@ -77,10 +80,10 @@ namespace M_Cloud
                 }
                 catch (Exception ex)
                 {//Socket已经关闭时
-                    ShowMsg.Invoke("socket receive: " + ex.Message + " " + skt.RemoteEndPoint.ToString());
-                    PointConnected?.Invoke(skt.RemoteEndPoint.ToString(), false);
-                    SocketList.Remove(skt.RemoteEndPoint.ToString());
-                    skt.Shutdown(SocketShutdown.Both);
+                    ShowMsg.Invoke("socket receive: " + ex.Message + " " + point);
+                    PointConnected?.Invoke(point, false);
+                    SocketList.TryRemove(point, out _);
+                    if (skt.Connected) skt.Shutdown(SocketShutdown.Both);
                     skt.Close();
                     break;
                 }
@@ -99,7 +102,7 @@ namespace M_Cloud
                 }
                 catch
                 {
-                    skt.Shutdown(SocketShutdown.Both);
+                    if (skt.Connected) skt.Shutdown(SocketShutdown.Both);
                 }
             }
         }

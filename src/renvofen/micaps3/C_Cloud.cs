@@ -192,18 +192,23 @@ namespace renvofen.micaps3{
 			catch{return;}
 			Graphics g = Graphics.FromImage(barBitmap);
 			int wd=(cB.Width-30)/256;
+			SolidBrush bsh=new SolidBrush(Color.Black);
+			Font font=new Font("Times new Roma",9);
 			for(int co=0;co<256;co++){
+				bsh.Color=Color.FromArgb(color[co,2],color[co,1],color[co,0]);
 				g.FillRectangle(
-					new SolidBrush(Color.FromArgb(color[co,2],color[co,1],color[co,0])),
+					bsh,
 					new Rectangle(15+co*wd,12,wd,13));
 				if(co==255 || co%64==0){
 					g.DrawString(co.ToString(),
-						new Font("Times new Roma",9),
+						font,
 						Brushes.Black,
 						new PointF(5+co*wd,25));
 					g.DrawLine(Pens.Black, 15+co*wd,25,15+co*wd,29);
 				}
 			}
+			bsh.Dispose();
+			font.Dispose();
 			g.Dispose();
 			cB.colorBarBitmap=barBitmap;
 
@@ -253,13 +258,14 @@ namespace renvofen.micaps3{
 							mapPoint[j].Y=yyy;
 						}
 						pp=new Pen(Color.Red);
-						if(timerOrder==1)pp=new Pen(Color.Red);
-						if(timerOrder==2)pp=new Pen(Color.Blue);
-						if(timerOrder==3)pp=new Pen(Color.BlueViolet);
-						if(timerOrder==4)pp=new Pen(Color.Green);
+						if(timerOrder==1)pp.Color=Color.Red;
+						if(timerOrder==2)pp.Color=Color.Blue;
+						if(timerOrder==3)pp.Color=Color.BlueViolet;
+						if(timerOrder==4)pp.Color=Color.Green;
 		
 						pp.Width=4;
 						tg.DrawPolygon(pp,mapPoint);		
+						pp.Dispose();
 					}
 				}
 	
@@ -312,6 +318,7 @@ namespace renvofen.micaps3{
 			string sLine;
 		
 			StreamReader sr=new StreamReader(filename);
+			try{
 			char[] cArray={' '};
 
 			string[] str,str2;
@@ -336,7 +343,10 @@ namespace renvofen.micaps3{
 				color[i,2]=Convert.ToInt32(str2[3]);
 			}
 
-			sr.Close();
+			}
+			finally{
+				sr.Close();
+			}
 			string stemp=filename;
 			stemp=stemp.Substring(stemp.LastIndexOf('\\')+1,stemp.Length-stemp.LastIndexOf('\\')-1);
 			this.property.调色板=stemp;
@@ -449,6 +459,7 @@ namespace renvofen.micaps3{
 
 
 				if(map.projType==1004){
+					if(box1!=null)box1.Dispose();
 					box1=null;
 					return;
 				}
@@ -511,6 +522,10 @@ namespace renvofen.micaps3{
 				}
 				else if(property.显示方法==0){
 					grid=property.精度;	
+					minx = float.MaxValue;
+					maxx = float.MinValue;
+					miny = float.MaxValue;
+					maxy = float.MinValue;
 					getPicScope();
 					pDC.DrawImage(box1,minx,miny,(int)(maxx-minx+4),(int)(maxy-miny+4));
 				}
@@ -541,6 +556,7 @@ namespace renvofen.micaps3{
 							}
 							Brush bshTemp=new SolidBrush(Color.FromArgb(color[(int)colorIndex,2],color[(int)colorIndex,1],color[(int)colorIndex,0]));
 							pDC.FillPolygon(bshTemp,mapPoint);		
+							bshTemp.Dispose();
 						}
 					}
 				}
@@ -687,6 +703,7 @@ namespace renvofen.micaps3{
 			}
 			if(property.显示方法==1){
 				if(map.projType == 1005){
+					if(box1!=null){box1.Dispose();box1=null;}
 					try{
 						box1=new Bitmap(width,height,PixelFormat.Format8bppIndexed);
 					}
@@ -704,7 +721,9 @@ namespace renvofen.micaps3{
 					picBmpData.PixelFormat=PixelFormat.Format8bppIndexed;
 					IntPtr picScanAddress=picBmpData.Scan0;
 					int length=width*height;
-					System.Runtime.InteropServices.Marshal.Copy(array1,149,picScanAddress,length);
+					for(j=0;j<height;j++){
+						System.Runtime.InteropServices.Marshal.Copy(array1,149+j*width,new IntPtr(picScanAddress.ToInt64()+(long)j*picBmpData.Stride),width);
+					}
 					box1.UnlockBits(picBmpData);
 				}
 				else if(map.projType == 1002){
@@ -723,6 +742,7 @@ namespace renvofen.micaps3{
 					if(!first && a1>width){
 						return;
 					}
+					if(box1!=null){box1.Dispose();box1=null;}
 					try{
 						box1=new Bitmap(a1,a2,PixelFormat.Format8bppIndexed);
 					}
@@ -779,6 +799,7 @@ namespace renvofen.micaps3{
 					}
 					getPicScope();
 					if(map.projType==1001 || map.projType==1003){
+						if(box1!=null){box1.Dispose();box1=null;}
 						try{
 							box1=new Bitmap((int)(maxx-minx+1),(int)(maxy-miny+1),PixelFormat.Format8bppIndexed);
 						}
@@ -841,6 +862,7 @@ namespace renvofen.micaps3{
 					
 						byte* pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 						int w=box1.Width;
+						int size=picBmpData.Stride*picBmpData.Height;
 						for(screenY=a2top;screenY<a2bottom;screenY++){
 						
 							map.RevMemTY(xx2,screenY,ref lon, ref lat);
@@ -860,7 +882,7 @@ namespace renvofen.micaps3{
 								index=149+lt*width+i2;
 								int index2=(int)(yy5+0.5)*transTotal+(int)(xx5+0.5);
 								int xx0=xxOld*transTotal+(int)(xx5+0.5);						
-								if(index<array1.Length){
+								if(index<array1.Length && index2>=0 && index2<size){
 									pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 									pixelsPtr+=index2;
 									if(array1[index]<property.显示最小值){
@@ -871,7 +893,7 @@ namespace renvofen.micaps3{
 									}
 								}
 								try{
-									if(xxOld==(int)(yy5+0.5)+1){
+									if(xxOld==(int)(yy5+0.5)+1 && index2>=1 && index2<size){
 										pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 										pixelsPtr+=index2-1;
 										if(*pixelsPtr==0){
@@ -880,7 +902,7 @@ namespace renvofen.micaps3{
 											*pixelsPtr=*ptr;
 										}
 									}
-									if(xxOld==(int)(yy5+0.5)-1){
+									if(xxOld==(int)(yy5+0.5)-1 && xx0>=1 && xx0<size){
 										pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 										pixelsPtr+=xx0;
 										if(*pixelsPtr==0){
@@ -904,6 +926,7 @@ namespace renvofen.micaps3{
 				return;
 			}
 
+			if(box1!=null){box1.Dispose();box1=null;}
 			try{
 				box1=new Bitmap((int)(maxx-minx+4),(int)(maxy-miny+4));
 			}
@@ -1381,7 +1404,7 @@ namespace renvofen.micaps3{
 			}
 			if(GlobalRes.micapsLog!=null){
 				GlobalRes.micapsLog.WriteLine("分析完成"+DateTime.Now.ToLongTimeString());
-				GlobalRes.micapsLog.WriteLine("返回点总数"+mspLine.Length);
+				GlobalRes.micapsLog.WriteLine("返回点总数"+((IntPtr)temp==IntPtr.Zero?0:mspLine.Length));
 			}
 		}
 		private unsafe void img2Isoline(string filename)

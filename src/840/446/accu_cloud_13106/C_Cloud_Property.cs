@@ -38,7 +38,7 @@ public class C_Cloud_Property:C_ChartBase_Property
         {
             appVersion = "云图数据分析显示 版本1.0"; 
             string strXmlValue = "error";
-	        GlobalRes.DeployModual.TryGetValue("RENVOFEN_MICAPS_CLOUD", out strXmlValue);
+	        if(!GlobalRes.DeployModual.TryGetValue("RENVOFEN_MICAPS_CLOUD", out strXmlValue)) strXmlValue = "error";
 	        if(strXmlValue == "error")
 	        {
 		        return ;
@@ -50,7 +50,7 @@ public class C_Cloud_Property:C_ChartBase_Property
 	        this.monitorProduct=Convert.ToInt32(Df.ReadString("监视","监视产品",""));
               
            this.displayMonitor=Convert.ToBoolean(Df.ReadString("监视","监视状态",""));
-	this.monitorValue=Convert.ToInt32(Df.ReadString("监视","监视值",""));
+	this.monitorValue=Convert.ToSingle(Df.ReadString("监视","监视值",""));
 	        this.autoRefreashFile=Convert.ToBoolean(Df.ReadString("监视","自动更新",""));
 	        string time=Df.ReadString("监视","更新间隔","");
 	        this.autoRefreashFileTime=Convert.ToInt32(time);
