@@ -85,9 +85,8 @@ namespace M_Cloud
 			string s = await cloudCore.AIstart(msg, model, privilege);
 			if (s.IndexOf("Error") >= 0) return s;
 			s = s.Replace("\n", "\r\n");
-			JObject jo = new JObject();
-			jo.Add("Text", "Error");
-			JObject o = jo;
+			JObject o = new JObject();
+			o.Add("Text", "Error");
 			try
 			{
 				int n1 = s.IndexOf('{');
@@ -135,8 +134,7 @@ namespace M_Cloud
 					jo2.Add("filename", o["Recipe"]["Name"]);
 					jo2.Add("table", o["Recipe"]["Recipe"]);
 					jo1.Add("data", jo2);
-					JObject o1 = jo1;
-					cloudCore.Client.ToLabClient(o1);
+					cloudCore.Client.ToLabClient(jo1);
 				}
 			}
 			catch (Exception e)
@@ -187,8 +185,7 @@ namespace M_Cloud
 			JObject jo = new JObject();
 			jo.Add("forwhat", "UpdateWorkspace");
 			jo.Add("Onenote_token", Convert.ToBase64String(token));
-			ShowMsgHandle handle = ShowMsg;
-			if (handle != null) handle(await CloudCore.CloudRequestAsync("post", jo.ToString()));
+			ShowMsg?.Invoke(await CloudCore.CloudRequestAsync("post", jo.ToString()));
 		}
 
 		private void CloudButton_Click(object sender, EventArgs e)
@@ -468,14 +465,13 @@ namespace M_Cloud
 			ShowMsg(await CloudRequestAsync("post", jo.ToString()));
 		}
 
-		private async void ToLabClient(object sender, IWebSocketConnection socket, string message)
+		private async void ToLabClient(object sender, IWebSocketConnection socket, string msg)
 		{
 			string webIP = socket.ConnectionInfo.ClientIpAddress + ":" + socket.ConnectionInfo.ClientPort.ToString();
 			string user = "";
 			string who = "";
 			try
 			{
-				string msg = message;
 				if (msg != "")
 				{
 					JObject jo;
@@ -571,7 +567,7 @@ namespace M_Cloud
 		public async Task<string> AIstart(string msg, string model, string privilege)
 		{
 			JObject o = new JObject();
-			o.Add("Configuration", (Info.InfoXml as System.Xml.XmlNode).InnerXml);
+			o.Add("Configuration", Info.InfoXml.InnerXml);
 			o.Add("PyDriver", new JArray());
 			o.Add("Prompt", msg);
 			if (privilege == "client")
@@ -617,7 +613,7 @@ namespace M_Cloud
 				return "Error: BadUrl";
 			}
 			request.Method = method.ToUpper();
-			request.ContentType = "text/json"; ;
+			request.ContentType = "text/json";
 			request.Headers.Add("AppType", ConfigInfo.GetConfigValue("AppType"));
 			request.Headers.Add("GroupKey", GroupKey);
 			request.Headers.Add("GroupCode", GroupCode);
