@@ -30,7 +30,7 @@ namespace M_Cloud
             }
             set
             {
-                if (!_SaveToOnenote && value != false)//设置参数为true
+                if (!_SaveToOnenote && value)//设置参数为true
                 {
                     Task.Run(() => Start_NoteBook());
                 }
@@ -247,15 +247,14 @@ namespace M_Cloud
             };
             if (wjo.ContainsKey("notesection"))
             {
-                JObject object1 = new JObject
+                jo.Add("Archive", new JObject
                 {
                     { "notesection", wjo["notesection"] },
                     { "notetitle", wjo["notetitle"] },
                     { "notetitle_id", wjo["notetitle_id"] },
                     { "note", wjo["note"] },
                     { "note_id", wjo["note_id"] },
-                };
-                jo.Add("Archive", object1);
+                });
                 FileSaved(wjo);
             }
             wjo = new JObject() { { "forwhat", "Saved" } };

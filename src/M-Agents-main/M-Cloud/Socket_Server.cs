@@ -23,8 +23,9 @@ namespace M_Cloud
         }
         public void start(int port)
         {
-            for( ;BasicTool.WebTool.PortInUse(port); port++)
+            while (BasicTool.WebTool.PortInUse(port))
             {
+                port++;
             }
             Port = port;
             IPEndPoint ipEP = new IPEndPoint(IPAddress.Any, Port);
@@ -75,8 +76,7 @@ namespace M_Cloud
                     {
                         throw new Exception("Closed");
                     }
-                    string str1 = Encoding.UTF8.GetString(buffer, 0, count);
-                    DataReceive?.Invoke(skt, str1);
+                    DataReceive?.Invoke(skt, Encoding.UTF8.GetString(buffer, 0, count));
                 }
                 catch (Exception ex)
                 {//Socket已经关闭时
