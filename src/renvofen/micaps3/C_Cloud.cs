@@ -31,7 +31,7 @@ namespace renvofen.micaps3{
 		private bool state;			// true - state == in use
 		private string file_description;	// file description
 
-		private Bitmap box1;
+		private Bitmap cloudBitmap;
 
 
 
@@ -55,7 +55,7 @@ namespace renvofen.micaps3{
 		
 		private float		make_bl = -1f;		// 生成位图时的显示比例
 		
-		private byte[]		array1;
+		private byte[]		cloudData;
 		private float		slon ;
 		private float		elon ;
 		private float		slat ;
@@ -347,8 +347,7 @@ namespace renvofen.micaps3{
 			finally{
 				sr.Close();
 			}
-			string stemp=filename;
-			stemp=stemp.Substring(stemp.LastIndexOf('\\')+1,stemp.Length-stemp.LastIndexOf('\\')-1);
+			string stemp=filename.Substring(filename.LastIndexOf('\\')+1,filename.Length-filename.LastIndexOf('\\')-1);
 			this.property.调色板=stemp;
 			palFile=stemp;
 		}
@@ -459,15 +458,15 @@ namespace renvofen.micaps3{
 
 
 				if(map.projType==1004){
-					if(box1!=null)box1.Dispose();
-					box1=null;
+					if(cloudBitmap!=null)cloudBitmap.Dispose();
+					cloudBitmap=null;
 					return;
 				}
 
-				if(box1==null){
+				if(cloudBitmap==null){
 					needRedrawCloud=true;
 				}
-				if(box1==null && !needRedrawCloud){
+				if(cloudBitmap==null && !needRedrawCloud){
 					if(!GlobalRes.noMessageBox)MessageBox.Show("需要绘制的图形太大,内存不足,请缩小地图然后打开云图文件");
 					return;
 				}
@@ -478,12 +477,12 @@ namespace renvofen.micaps3{
 				if(needRedrawCloud){
 					reDrawCloud(true);
 				}
-				if(box1==null)
+				if(cloudBitmap==null)
 					return;
 				if(property.显示方法==1){
 
 					try{
-						box1.MakeTransparent(Color.FromArgb(0,0,0));
+						cloudBitmap.MakeTransparent(Color.FromArgb(0,0,0));
 					}
 					catch(Exception e){
 						if(!GlobalRes.noMessageBox)MessageBox.Show("需要绘制的图形太大,内存不足,请缩小地图然后打开云图文件"+e.ToString());
@@ -501,22 +500,22 @@ namespace renvofen.micaps3{
 						map.MemTY(elon,elat,ref xx1,ref yy1);
 						maxx=xx1;
 						maxy=yy1;
-						pDC.DrawImage(box1,minx,miny,(int)(maxx-minx),(int)(maxy-miny));
+						pDC.DrawImage(cloudBitmap,minx,miny,(int)(maxx-minx),(int)(maxy-miny));
 					}
 					else{
 						getPicScope();
 						if(map.projType==1001){
-							box1.MakeTransparent(Color.FromArgb(color[0,2],color[0,1],color[0,0]));
+							cloudBitmap.MakeTransparent(Color.FromArgb(color[0,2],color[0,1],color[0,0]));
 	
-							pDC.DrawImage(box1,minx,miny,(int)(maxx-minx+1),(int)(maxy-miny+1));
+							pDC.DrawImage(cloudBitmap,minx,miny,(int)(maxx-minx+1),(int)(maxy-miny+1));
 						}
 						else if(map.projType == 1003){
-							box1.MakeTransparent(Color.FromArgb(color[0,2],color[0,1],color[0,0]));
+							cloudBitmap.MakeTransparent(Color.FromArgb(color[0,2],color[0,1],color[0,0]));
 	
-							pDC.DrawImage(box1,minx,miny,(int)(maxx-minx+1),(int)(maxy-miny+1));
+							pDC.DrawImage(cloudBitmap,minx,miny,(int)(maxx-minx+1),(int)(maxy-miny+1));
 						}
 						else{
-							pDC.DrawImage(box1,minx,miny,(int)(maxx-minx+4),(int)(maxy-miny+4));
+							pDC.DrawImage(cloudBitmap,minx,miny,(int)(maxx-minx+4),(int)(maxy-miny+4));
 						}
 					}
 				}
@@ -527,7 +526,7 @@ namespace renvofen.micaps3{
 					miny = float.MaxValue;
 					maxy = float.MinValue;
 					getPicScope();
-					pDC.DrawImage(box1,minx,miny,(int)(maxx-minx+4),(int)(maxy-miny+4));
+					pDC.DrawImage(cloudBitmap,minx,miny,(int)(maxx-minx+4),(int)(maxy-miny+4));
 				}
 				else{
 					if(spLine==null)
@@ -703,28 +702,28 @@ namespace renvofen.micaps3{
 			}
 			if(property.显示方法==1){
 				if(map.projType == 1005){
-					if(box1!=null){box1.Dispose();box1=null;}
+					if(cloudBitmap!=null){cloudBitmap.Dispose();cloudBitmap=null;}
 					try{
-						box1=new Bitmap(width,height,PixelFormat.Format8bppIndexed);
+						cloudBitmap=new Bitmap(width,height,PixelFormat.Format8bppIndexed);
 					}
 					catch(Exception){
 						if(!GlobalRes.noMessageBox)MessageBox.Show("内存不足,无法重新制作云图");
 						return;
 					}
-					ColorPalette cp=box1.Palette;
+					ColorPalette cp=cloudBitmap.Palette;
 					for(i=0;i<256;i++){
 						cp.Entries[i]=colorArray[i];
 					}
-					box1.Palette=cp;
-					Rectangle PicRect=new Rectangle(0,0,box1.Width,box1.Height);
-					BitmapData picBmpData=box1.LockBits(PicRect,ImageLockMode.ReadWrite,box1.PixelFormat);
+					cloudBitmap.Palette=cp;
+					Rectangle PicRect=new Rectangle(0,0,cloudBitmap.Width,cloudBitmap.Height);
+					BitmapData picBmpData=cloudBitmap.LockBits(PicRect,ImageLockMode.ReadWrite,cloudBitmap.PixelFormat);
 					picBmpData.PixelFormat=PixelFormat.Format8bppIndexed;
 					IntPtr picScanAddress=picBmpData.Scan0;
 					int length=width*height;
 					for(j=0;j<height;j++){
-						System.Runtime.InteropServices.Marshal.Copy(array1,149+j*width,new IntPtr(picScanAddress.ToInt64()+(long)j*picBmpData.Stride),width);
+						System.Runtime.InteropServices.Marshal.Copy(cloudData,149+j*width,new IntPtr(picScanAddress.ToInt64()+(long)j*picBmpData.Stride),width);
 					}
-					box1.UnlockBits(picBmpData);
+					cloudBitmap.UnlockBits(picBmpData);
 				}
 				else if(map.projType == 1002){
 					if(map.zoomBL>20){
@@ -742,23 +741,22 @@ namespace renvofen.micaps3{
 					if(!first && a1>width){
 						return;
 					}
-					if(box1!=null){box1.Dispose();box1=null;}
+					if(cloudBitmap!=null){cloudBitmap.Dispose();cloudBitmap=null;}
 					try{
-						box1=new Bitmap(a1,a2,PixelFormat.Format8bppIndexed);
+						cloudBitmap=new Bitmap(a1,a2,PixelFormat.Format8bppIndexed);
 					}
 					catch(Exception){
 						if(!GlobalRes.noMessageBox)MessageBox.Show("内存不足,无法重新制作云图");
 						return;
 					}
 				
-					ColorPalette cp=box1.Palette;
+					ColorPalette cp=cloudBitmap.Palette;
 					for(i=0;i<256;i++){
 						cp.Entries[i]=colorArray[i];
 					}
-					box1.Palette=cp;
+					cloudBitmap.Palette=cp;
 
-					BitmapData picBmpData=null;
-					picBmpData=box1.LockBits(new Rectangle(0,0,box1.Width,box1.Height),ImageLockMode.ReadWrite
+					BitmapData picBmpData=cloudBitmap.LockBits(new Rectangle(0,0,cloudBitmap.Width,cloudBitmap.Height),ImageLockMode.ReadWrite
 						,PixelFormat.Format8bppIndexed);
 					byte* pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 					int transTotal=a1;
@@ -780,11 +778,11 @@ namespace renvofen.micaps3{
 					
 								pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 								pixelsPtr+=((n-(int)miny)*transTotal+i);
-								*pixelsPtr=array1[index];
+								*pixelsPtr=cloudData[index];
 							}	
 						}
 					}
-					box1.UnlockBits(picBmpData);
+					cloudBitmap.UnlockBits(picBmpData);
 					map.zoomBL=blOld;
 					return;
 				}
@@ -799,22 +797,22 @@ namespace renvofen.micaps3{
 					}
 					getPicScope();
 					if(map.projType==1001 || map.projType==1003){
-						if(box1!=null){box1.Dispose();box1=null;}
+						if(cloudBitmap!=null){cloudBitmap.Dispose();cloudBitmap=null;}
 						try{
-							box1=new Bitmap((int)(maxx-minx+1),(int)(maxy-miny+1),PixelFormat.Format8bppIndexed);
+							cloudBitmap=new Bitmap((int)(maxx-minx+1),(int)(maxy-miny+1),PixelFormat.Format8bppIndexed);
 						}
 						catch(Exception){
 							if(!GlobalRes.noMessageBox)MessageBox.Show("内存不足,无法重新制作云图");
 							return;
 						}
 					
-						ColorPalette cp=box1.Palette;
+						ColorPalette cp=cloudBitmap.Palette;
 						for(i=0;i<256;i++){
 							cp.Entries[i]=colorArray[i];
 						}
-						box1.Palette=cp;
+						cloudBitmap.Palette=cp;
 
-						int a1=box1.Width;
+						int a1=cloudBitmap.Width;
 
 						int transTotal=a1;
 					
@@ -856,12 +854,11 @@ namespace renvofen.micaps3{
 					
 						Color clr=Color.FromArgb(0,0,0,0);
 						int xxOld=int.MinValue;
-						BitmapData picBmpData=null;
-						picBmpData=box1.LockBits(new Rectangle(0,0,box1.Width,box1.Height),ImageLockMode.ReadWrite
-							,box1.PixelFormat);
+						BitmapData picBmpData=cloudBitmap.LockBits(new Rectangle(0,0,cloudBitmap.Width,cloudBitmap.Height),ImageLockMode.ReadWrite
+							,cloudBitmap.PixelFormat);
 					
 						byte* pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
-						int w=box1.Width;
+						int w=cloudBitmap.Width;
 						int size=picBmpData.Stride*picBmpData.Height;
 						for(screenY=a2top;screenY<a2bottom;screenY++){
 						
@@ -882,14 +879,14 @@ namespace renvofen.micaps3{
 								index=149+lt*width+i2;
 								int index2=(int)(yy5+0.5)*transTotal+(int)(xx5+0.5);
 								int xx0=xxOld*transTotal+(int)(xx5+0.5);						
-								if(index<array1.Length && index2>=0 && index2<size){
+								if(index<cloudData.Length && index2>=0 && index2<size){
 									pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 									pixelsPtr+=index2;
-									if(array1[index]<property.显示最小值){
+									if(cloudData[index]<property.显示最小值){
 										*pixelsPtr=0;
 									}
 									else{
-										*pixelsPtr=array1[index];
+										*pixelsPtr=cloudData[index];
 									}
 								}
 								try{
@@ -919,16 +916,16 @@ namespace renvofen.micaps3{
 								xxOld=(int)(yy5+0.5);
 							}
 						}
-						box1.UnlockBits(picBmpData);
+						cloudBitmap.UnlockBits(picBmpData);
 					}
 				}
 				map.zoomBL=blOld;
 				return;
 			}
 
-			if(box1!=null){box1.Dispose();box1=null;}
+			if(cloudBitmap!=null){cloudBitmap.Dispose();cloudBitmap=null;}
 			try{
-				box1=new Bitmap((int)(maxx-minx+4),(int)(maxy-miny+4));
+				cloudBitmap=new Bitmap((int)(maxx-minx+4),(int)(maxy-miny+4));
 			}
 			catch(Exception){
 				if(!GlobalRes.noMessageBox)MessageBox.Show("内存不足,无法重新制作云图");
@@ -957,8 +954,8 @@ namespace renvofen.micaps3{
 			
 			for(i=0;i<=height/grid;i++){
 				for(j=0;j<=width/grid;j++){
-					bpoint.X=(float)(slon+j*lonInter*grid);
-					bpoint.Y=(float)(slat+i*latInter*grid);
+					bpoint.X=slon+j*lonInter*grid;
+					bpoint.Y=slat+i*latInter*grid;
 					projectPoint(bpoint,ref ipoint);
 					lineSample[i,j]=ipoint;
 				}
@@ -966,13 +963,13 @@ namespace renvofen.micaps3{
 
 
 			for(i=0;i<height/grid;i++){
-				disNum=(int)(Math.Sqrt((double)((lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)*(lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)
+				disNum=(int)(Math.Sqrt(((lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)*(lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)
 					+(lineSample[i,width/grid].X-lineSample[i+1,width/grid].X)*(lineSample[i,width/grid].X-lineSample[i+1,width/grid].X)))/scale)+1;
 
 				aLine =new PointF[disNum];				
 				bLine =new PointF[disNum];			
 				for(j=0;j<width/grid;j++){
-					longInter=(int)(DENSITY*(Math.Sqrt((double)((lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)*(lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)
+					longInter=(int)(DENSITY*(Math.Sqrt(((lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)*(lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)
 						+(lineSample[i+1,j].X-lineSample[i+1,j+1].X)*(lineSample[i+1,j].X-lineSample[i+1,j+1].X)))*dis))+1;
 					cLine =new PointF[longInter+1];
 					float dx1=(lineSample[i+1,j].X-lineSample[i,j].X)/disNum;
@@ -1013,7 +1010,7 @@ namespace renvofen.micaps3{
 								newYY=stepY*(int)(0.5+(aLine[k].Y+dy3 * (kk+1))*dis);
 							}
 							colOffset=(int)(((float)(kk*grid)/longInter)+0.5);
-							int cindex=array1[149+(i*grid+rowOffset)*width+(j*grid+colOffset)];
+							int cindex=cloudData[149+(i*grid+rowOffset)*width+(j*grid+colOffset)];
 						
 							rgbTran=color[cindex,0];
 							rgbG=color[cindex,1];
@@ -1022,15 +1019,15 @@ namespace renvofen.micaps3{
 							bColor=Color.FromArgb(rgbR,rgbG,rgbTran);
 							if((newXX-newX>=1 || newXX-newX<=-1) && (newYY-newY>=1 || newYY-newY<=-1)){
 								if(k!=0 && ((cLine[kk].X==newX && cLine[kk].Y==newYY) || (cLine[kk+1].X==newX && cLine[kk+1].Y==newYY))){
-									box1.SetPixel(newX,newY,bColor);
+									cloudBitmap.SetPixel(newX,newY,bColor);
 								}
 								else{
-									box1.SetPixel(newX,newYY,bColor);
-									box1.SetPixel(newX,newY,bColor);
+									cloudBitmap.SetPixel(newX,newYY,bColor);
+									cloudBitmap.SetPixel(newX,newY,bColor);
 								}
 							}
 							else{
-								box1.SetPixel(newX,newY,bColor);
+								cloudBitmap.SetPixel(newX,newY,bColor);
 							}
 							cLine[kk].X=newX;
 							cLine[kk].Y=newY;
@@ -1053,24 +1050,24 @@ namespace renvofen.micaps3{
 					colorArray[i]=Color.FromArgb(tran,color[i,2],color[i,1],color[i,0]);
 				}
 				try{
-					box1=new Bitmap(width,height,PixelFormat.Format8bppIndexed);
+					cloudBitmap=new Bitmap(width,height,PixelFormat.Format8bppIndexed);
 				}
 				catch(Exception){
 					if(!GlobalRes.noMessageBox)MessageBox.Show("内存不足,无法重新制作云图");
 					return;
 				}
-				ColorPalette cp=box1.Palette;
+				ColorPalette cp=cloudBitmap.Palette;
 				for(i=0;i<256;i++){
 					cp.Entries[i]=colorArray[i];
 				}
-				box1.Palette=cp;
-				Rectangle PicRect=new Rectangle(0,0,box1.Width,box1.Height);
-				BitmapData picBmpData=box1.LockBits(PicRect,ImageLockMode.ReadWrite,box1.PixelFormat);
+				cloudBitmap.Palette=cp;
+				Rectangle PicRect=new Rectangle(0,0,cloudBitmap.Width,cloudBitmap.Height);
+				BitmapData picBmpData=cloudBitmap.LockBits(PicRect,ImageLockMode.ReadWrite,cloudBitmap.PixelFormat);
 				picBmpData.PixelFormat=PixelFormat.Format8bppIndexed;
 				IntPtr picScanAddress=picBmpData.Scan0;
 				int length=width*height;
-				System.Runtime.InteropServices.Marshal.Copy(array1,149,picScanAddress,length);
-				box1.UnlockBits(picBmpData);
+				System.Runtime.InteropServices.Marshal.Copy(cloudData,149,picScanAddress,length);
+				cloudBitmap.UnlockBits(picBmpData);
 				return;
 			}
 			if(map.projType == 1002){
@@ -1090,18 +1087,16 @@ namespace renvofen.micaps3{
 					map.zoomBL=6;
 				}
 				try{
-					box1=new Bitmap(a1,a2);
+					cloudBitmap=new Bitmap(a1,a2);
 				}
 				catch(Exception){
 					if(!GlobalRes.noMessageBox)MessageBox.Show("内存不足,无法重新制作云图");
 					return;
 				}
 				
-				BitmapData picBmpData=null;
-				picBmpData=box1.LockBits(new Rectangle(0,0,box1.Width,box1.Height),ImageLockMode.ReadWrite
+				BitmapData picBmpData=cloudBitmap.LockBits(new Rectangle(0,0,cloudBitmap.Width,cloudBitmap.Height),ImageLockMode.ReadWrite
 					,PixelFormat.Format32bppArgb);
-				System.IntPtr tptr=picBmpData.Scan0;
-				byte* pixelsPtr=(byte *)tptr.ToPointer();
+				byte* pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
 				for(int n=(int)miny;n<maxy;n++){
 					map.RevMemTY(minx,n,ref lon, ref lat);
 					if(lat<slat&&lat>elat&& n-miny<a2 && n-miny>=0){
@@ -1111,17 +1106,17 @@ namespace renvofen.micaps3{
 							index=149+j*width+i2;
 					
 							int* pixelsPtri=(int *)pixelsPtr;
-							pixelsPtri+=(n-(int)miny)*box1.Width+i;
-							*pixelsPtri=color[array1[index],0]|
-								(color[array1[index],1]<<8)|
-								(color[array1[index],2]<<16)|
+							pixelsPtri+=(n-(int)miny)*cloudBitmap.Width+i;
+							*pixelsPtri=color[cloudData[index],0]|
+								(color[cloudData[index],1]<<8)|
+								(color[cloudData[index],2]<<16)|
 								(tran<<24);
 
 
 						}	
 					}
 				}
-				box1.UnlockBits(picBmpData);
+				cloudBitmap.UnlockBits(picBmpData);
 				map.zoomBL=blOld;
 				return;
 			}
@@ -1137,7 +1132,7 @@ namespace renvofen.micaps3{
 				getPicScopeBasic();
 				if(map.projType==1001 || map.projType==1003){
 					try{
-						box1=new Bitmap((int)(maxx-minx+1),(int)(maxy-miny+1));
+						cloudBitmap=new Bitmap((int)(maxx-minx+1),(int)(maxy-miny+1));
 					}
 					catch(Exception){
 						if(!GlobalRes.noMessageBox)MessageBox.Show("内存不足,无法重新制作云图");
@@ -1171,12 +1166,11 @@ namespace renvofen.micaps3{
 					
 					Color clr=Color.FromArgb(0,0,0,0);
 					int xxOld=int.MinValue;
-					BitmapData picBmpData=null;
-					picBmpData=box1.LockBits(new Rectangle(0,0,box1.Width,box1.Height),ImageLockMode.ReadWrite
+					BitmapData picBmpData=cloudBitmap.LockBits(new Rectangle(0,0,cloudBitmap.Width,cloudBitmap.Height),ImageLockMode.ReadWrite
 						,PixelFormat.Format32bppArgb);
 					
 					byte* pixelsPtr=(byte *)picBmpData.Scan0.ToPointer();
-					int transTotal=box1.Width;
+					int transTotal=cloudBitmap.Width;
 					
 					if(a2top<0){
 						a2top=0;
@@ -1203,16 +1197,16 @@ namespace renvofen.micaps3{
 							index=149+lt*width+i2;
 							int index2=(int)(yy5+0.5)*transTotal+(int)(xx5+0.5);
 							int xx0=xxOld*transTotal+(int)(xx5+0.5);						
-							if(index<array1.Length){
+							if(index<cloudData.Length){
 								int* pixelsPtri2=(int *)pixelsPtr;
 								pixelsPtri2+=index2;
-								if(array1[index]<property.显示最小值){
+								if(cloudData[index]<property.显示最小值){
 									*pixelsPtri2=0;
 								}
 								else{
-									*pixelsPtri2=color[array1[index],0]|
-										(color[array1[index],1]<<8)|
-										(color[array1[index],2]<<16)|
+									*pixelsPtri2=color[cloudData[index],0]|
+										(color[cloudData[index],1]<<8)|
+										(color[cloudData[index],2]<<16)|
 										(tran<<24);
 								}
 							}
@@ -1244,7 +1238,7 @@ namespace renvofen.micaps3{
 							xxOld=(int)(yy5+0.5);
 						}
 					}
-					box1.UnlockBits(picBmpData);
+					cloudBitmap.UnlockBits(picBmpData);
 				}
 			}
 			map.zoomBL=blOld;
@@ -1282,9 +1276,7 @@ namespace renvofen.micaps3{
 			System.IO.FileStream files;
 			int filelen;
 			sr=new StreamReader(filename,Encoding.Default);
-			string sLine="";
-			
-			sLine=sr.ReadLine();
+			string sLine=sr.ReadLine();
 			sr.Close();
 			string[] sArray=ToStringArray(sLine);
 			if(Convert.ToInt32(sArray[0])<18){
@@ -1348,10 +1340,9 @@ namespace renvofen.micaps3{
 			height=Convert.ToInt32(sArray[12]);
 			width=Convert.ToInt32(sArray[11]);
 			files=new System.IO.FileStream(filename,System.IO.FileMode.Open,System.IO.FileAccess.Read);
-			if(array1!=null)array1=null;
 			filelen = (int)files.Length;
-			array1 = new byte[filelen];
-			files.Read(array1,0,filelen); 
+			cloudData = new byte[filelen];
+			files.Read(cloudData,0,filelen); 
 			files.Close();	
 			centerLat=map.CenterLat;
 			centerLon=map.CenterLon;
@@ -1440,12 +1431,11 @@ namespace renvofen.micaps3{
 				sArray[0]="0";
 				return sArray;
 			}
-			string sLine=line;
 			
 			int k=0;
 			int m,end;
 			char[] cArray={' '};
-			sArray2=sLine.Split(cArray);
+			sArray2=line.Split(cArray);
 			k=0;
 			m=0;
 			end=sArray2.Length;
@@ -1495,8 +1485,8 @@ namespace renvofen.micaps3{
 			
 			for(i=0;i<=height/grid;i++){
 				for(j=0;j<=width/grid;j++){
-					bpoint.X=(float)(slon+j*lonInter*grid);
-					bpoint.Y=(float)(slat+i*latInter*grid);
+					bpoint.X=slon+j*lonInter*grid;
+					bpoint.Y=slat+i*latInter*grid;
 					projectPoint(bpoint,ref ipoint);
 					lineSample[i,j]=ipoint;
 				}
@@ -1504,12 +1494,12 @@ namespace renvofen.micaps3{
 			
 			
 			for(i=0;i<height/grid;i++){
-				disNum=(int)(Math.Sqrt((double)((lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)*(lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)+(lineSample[i,width/grid].X-lineSample[i+1,width/grid].X)*(lineSample[i,width/grid].X-lineSample[i+1,width/grid].X)))/scale)+1;
+				disNum=(int)(Math.Sqrt(((lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)*(lineSample[i,width/grid].Y-lineSample[i+1,width/grid].Y)+(lineSample[i,width/grid].X-lineSample[i+1,width/grid].X)*(lineSample[i,width/grid].X-lineSample[i+1,width/grid].X)))/scale)+1;
 				aLine =new PointF[disNum];				
 				bLine =new PointF[disNum];			
 				
 				for(j=0;j<width/grid;j++){
-					longInter=(int)(DENSITY*(Math.Sqrt((double)((lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)*(lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)+(lineSample[i+1,j].X-lineSample[i+1,j+1].X)*(lineSample[i+1,j].X-lineSample[i+1,j+1].X)))*dis))+1;
+					longInter=(int)(DENSITY*(Math.Sqrt(((lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)*(lineSample[i+1,j].Y-lineSample[i+1,j+1].Y)+(lineSample[i+1,j].X-lineSample[i+1,j+1].X)*(lineSample[i+1,j].X-lineSample[i+1,j+1].X)))*dis))+1;
 					cLine =new PointF[longInter];
 					float dx1=(lineSample[i+1,j].X-lineSample[i,j].X)/disNum;
 					float dy1=(lineSample[i+1,j].Y-lineSample[i,j].Y)/disNum;
@@ -1558,17 +1548,17 @@ namespace renvofen.micaps3{
 
 							if((newXX-newX>=1 || newXX-newX<=-1) && (newYY-newY>=1 || newYY-newY<=-1)){
 								if(k!=0 && ((cLine[kk].X==newX && cLine[kk].Y==newYY) || (cLine[kk+1].X==newX && cLine[kk+1].Y==newYY))){
-									box1.SetPixel(newX,newY,bColor);
+									cloudBitmap.SetPixel(newX,newY,bColor);
 									System.Console.WriteLine("111111");
 								}
 								else{
-									box1.SetPixel(newX,newYY,bColor);
-									box1.SetPixel(newX,newY,bColor);
+									cloudBitmap.SetPixel(newX,newYY,bColor);
+									cloudBitmap.SetPixel(newX,newY,bColor);
 									System.Console.WriteLine("222222");
 								}
 							}
 							else{
-								box1.SetPixel(newX,newY,bColor);
+								cloudBitmap.SetPixel(newX,newY,bColor);
 							}
 							cLine[kk].X=newX;
 							cLine[kk].Y=newY;
@@ -1600,8 +1590,7 @@ namespace renvofen.micaps3{
 		public override System.DateTime getDateTimeFromFilename(string filename,out DateTime basetime,out int fcstminutes){
 			//文件名格式
 			System.DateTime returnValue = new DateTime(1,1,1,0,0,0);
-			string fName=filename;
-			fName = fName.Substring(fName.LastIndexOf('\\')+1,fName.Length-fName.LastIndexOf('\\')-1);
+			string fName = filename.Substring(filename.LastIndexOf('\\')+1,filename.Length-filename.LastIndexOf('\\')-1);
 
 			int intYear;	//年
 			int intMonth;	//月
